@@ -200,7 +200,7 @@ namespace TelvoZa
 					PatchFailureCategory.Unknown,
 					"The game could not start.",
 					"Click Retry to check its files again.",
-					underlyingException: ex);
+					cause: ex);
 			}
 		}
 
@@ -524,7 +524,7 @@ namespace TelvoZa
 
 				// No updates in progress - validate files then launch
 				ProgressBarPanel.FileName = "Validating files...";
-				var manifest = await _fileManager.ReadRemoteManifestAsync(
+				var manifest = await _fileManager.DownloadAndReadManifestAsync(
 					UpdateType.GameClient,
 					status.RemoteGameClientVersion!,
 					token);

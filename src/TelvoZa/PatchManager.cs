@@ -35,7 +35,7 @@ namespace TelvoZa
             _versionService = versionService;
             _patchNotesService = patchNotesService;
             _logger = logger;
-            // The local version is read once at construction and not refreshed by a later update.
+            // The local version is read at construction and again by every update check.
             LocalVersion = _versionService.GetLocalVersion();
         }
 
@@ -195,6 +195,10 @@ namespace TelvoZa
                 {
                     UpdateManifest.Write(Path.Combine(destinationRootDirectory, "patcher_manifest.txt"), manifest);
                 }
+                else
+                {
+                    UpdateManifest.Write(Path.Combine(destinationRootDirectory, "client_manifest.txt"), manifest);
+                }
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
@@ -297,13 +301,31 @@ namespace TelvoZa
         }
 
         /// <summary>
+        /// Reports, beside what needs updating, the versions the check found and whether the game
+        /// client is on disk.
+        /// </summary>
+        public async Task<CheckForUpdatesResult> CheckForUpdatesAsync(CancellationToken cancellationToken = default)
+        {
+            var result = await CheckInstalledFilesAsync(cancellationToken);
+            LocalVersion = _versionService.GetLocalVersion();
+            LocalPatcherVersion = _versionService.GetCurrentPatcherVersion();
+            result.LocalVersion = LocalVersion;
+            result.LocalPatcherVersion = LocalPatcherVersion;
+            result.RemotePatcherVersion = RemotePatcherVersion;
+            result.RemoteGameClientVersion = RemoteGameClientVersion;
+            result.GameClientInstalled = File.Exists(
+                Path.Combine(_fileManager.installPath, "Client", _fileManager.GetGameExecutableName()));
+            return result;
+        }
+
+        /// <summary>
         /// Compares the server's manifest against the last cleanly-applied one
         /// (patcher_manifest.txt under the game folder). Entries that exist locally
         /// but differ in hash are treated as updated. Any error in reading the
         /// manifest or enumerating versions falls back to "update available" so we
         /// never make the launcher worse than before.
         /// </summary>
-        public async Task<CheckForUpdatesResult> CheckForUpdatesAsync(CancellationToken cancellationToken = default)
+        private async Task<CheckForUpdatesResult> CheckInstalledFilesAsync(CancellationToken cancellationToken)
         {
             try
             {
@@ -328,7 +350,7 @@ namespace TelvoZa
                     // A patcher update short-circuits the client check, so the launcher is brought
                     // current before the client is looked at.
                     if (!validate.Item1 || validate.Item2.Count > 0)
-                        return new CheckForUpdatesResult { PatcherUpdateAvailable = true };
+                        return new CheckForUpdatesResult { PatcherUpdateRequired = true };
                 }
                 else
                 {
@@ -340,13 +362,13 @@ namespace TelvoZa
                         !installedManifest.TryGetValue(entry.Key, out var installedHash) ||
                         !string.Equals(installedHash, entry.Value, StringComparison.OrdinalIgnoreCase));
                     if (patcherUpdateAvailable)
-                        return new CheckForUpdatesResult { PatcherUpdateAvailable = true };
+                        return new CheckForUpdatesResult { PatcherUpdateRequired = true };
                 }
 
                 // An empty recorded client version means no update has finished cleanly, so a
                 // client update is required without downloading its manifest.
                 if (string.IsNullOrWhiteSpace(Settings.Default.LocalGameClientVersion))
-                    return new CheckForUpdatesResult { ClientUpdateAvailable = true };
+                    return new CheckForUpdatesResult { GameClientUpdateRequired = true };
 
                 var remoteManifest = await _fileManager.DownloadAndReadManifestAsync(
                     UpdateType.GameClient, RemoteGameClientVersion, cancellationToken);
@@ -354,7 +376,7 @@ namespace TelvoZa
                 if (!remoteManifest.Keys.Any(name => string.Equals(name, _fileManager.GetGameExecutableName(), StringComparison.OrdinalIgnoreCase)))
                 {
                     _logger.LogWarning("Remote client manifest doesn't contain the game executable. Marking client update as required.");
-                    return new CheckForUpdatesResult { ClientUpdateAvailable = true };
+                    return new CheckForUpdatesResult { GameClientUpdateRequired = true };
                 }
 
                 var localManifestPath = Path.Combine(_fileManager.installPath, "Client", "client_manifest.txt");
@@ -367,12 +389,12 @@ namespace TelvoZa
                     : remoteManifest.Any(entry =>
                         !localManifest.TryGetValue(entry.Key, out var installedHash) ||
                         !string.Equals(installedHash, entry.Value, StringComparison.OrdinalIgnoreCase));
-                return new CheckForUpdatesResult { ClientUpdateAvailable = update };
+                return new CheckForUpdatesResult { GameClientUpdateRequired = update };
             }
             catch (Exception ex)
             {
                 _logger?.LogWarning(ex, "CheckForUpdatesAsync failed; assuming updates are available.");
-                return new CheckForUpdatesResult { PatcherUpdateAvailable = true, ClientUpdateAvailable = true };
+                return new CheckForUpdatesResult { PatcherUpdateRequired = true, GameClientUpdateRequired = true };
             }
         }
 

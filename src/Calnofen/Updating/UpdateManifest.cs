@@ -40,6 +40,14 @@ public static class UpdateManifest
         return files;
     }
 
+    /// <summary>
+    /// The parsed list at the path, or null when no list was written there yet.
+    /// </summary>
+    public static Dictionary<string, string>? Read(string path)
+    {
+        return File.Exists(path) ? Parse(File.ReadAllText(path)) : null;
+    }
+
     public static string NormalizeRelativePath(string path)
     {
         string normalized = path.Replace('\\', '/');

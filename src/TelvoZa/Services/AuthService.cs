@@ -6,6 +6,7 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Threading.Tasks;
 using TelvoZa.Models;
+using TelvoZa.Properties;
 using TelvoZa.Services.Exceptions;
 using TelvoZa.Services.Interfaces;
 using Microsoft.Extensions.Logging;
@@ -16,9 +17,9 @@ namespace TelvoZa.Services
     {
         /// <summary>
         /// LoginAsync, AttemptRefreshAsync and LogoutAsync all build their endpoints under this
-        /// base.
+        /// base, the portal address from the settings.
         /// </summary>
-        private readonly string _apiUri = "https://api.game-portal.example/api";
+        private readonly string _apiUri = Settings.Default.PortalUri;
         public string Username { get; private set;} = string.Empty;
         public string? RefreshToken { get; set; }
         public string? Jwt { get; set; }

@@ -1,0 +1,7 @@
+namespace TelvoZa.Models;
+
+public enum UpdateType
+{
+    Patcher,
+    GameClient
+}

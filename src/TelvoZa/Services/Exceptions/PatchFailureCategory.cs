@@ -1,0 +1,10 @@
+namespace TelvoZa.Services.Exceptions;
+
+public enum PatchFailureCategory
+{
+    Unknown,
+    Network,
+    ChecksumMismatch,
+    DiskSpace,
+    AccessDeniedOrAntivirus
+}
