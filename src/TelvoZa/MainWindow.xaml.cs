@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -96,6 +97,14 @@ namespace TelvoZa
 				_logger.LogError(ex, "MainWindow construction failed.");
 				throw;
 			}
+		}
+		/// <summary>
+		/// The borderless window is clipped to a rounded rectangle that follows its size.
+		/// </summary>
+		private void RootGrid_SizeChanged(object sender, SizeChangedEventArgs e)
+		{
+			WindowClip.Figures = PathGeometry.CreateFromGeometry(
+				new RectangleGeometry(new Rect(e.NewSize), 12, 12)).Figures;
 		}
 		private void UpdateBadgePosition()
 		{
