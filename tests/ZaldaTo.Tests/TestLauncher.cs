@@ -32,8 +32,11 @@ public sealed class TestLauncher : IDisposable
     /// temp folder instead of the user's own.
     /// </summary>
     [ModuleInitializer]
-    internal static void IsolateUserData() =>
+    internal static void IsolateUserData()
+    {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, true);
+    }
 
     public TestLauncher(string? portalUri = null)
     {
