@@ -35,7 +35,6 @@ public class PatchException : Exception
     /// </summary>
     public static PatchException Classify(Exception exception, ILogger logger)
     {
-        if (exception is PatchException patch) return patch;
         var classified = exception switch
         {
             // Disk full (ERROR_DISK_FULL, ERROR_HANDLE_DISK_FULL) is told apart from other I/O
