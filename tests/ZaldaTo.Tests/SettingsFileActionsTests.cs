@@ -31,20 +31,23 @@ public class SettingsFileActionsTests
         string data = launcher.Files.GetGameDataPath();
         TestLauncher.WriteFiles(data, ("Player.log", "log"), ("logs/launcher.log", "log"), ("local.db", "db"),
             ("Captures/shot.png", "png"), ("settings.json", "{}"), ("Keybinds/keys.json", "{}"), ("locked.json", "{}"));
-        // An immutable file can't be removed even by root, as a file the game holds open can't be on
-        // Windows.
-        string locked = Path.Combine(data, "locked.json");
-        Assert.Equal(0, Chattr("+i", locked));
+        // An entry the reset can't remove, as a file the game holds open can't be on Windows: for root an
+        // immutable file, for anyone else a folder without write permission, whose file stays.
+        string locked = Path.Combine(data, Environment.IsPrivilegedProcess ? "locked.json" : "Keybinds");
+        var mode = File.GetUnixFileMode(locked);
+        if (Environment.IsPrivilegedProcess) Assert.Equal(0, Chattr("+i", locked));
+        else File.SetUnixFileMode(locked, UnixFileMode.UserRead | UnixFileMode.UserExecute);
         try
         {
             var failure = await launcher.Files.ResetLocalDataAsync(Protected);
 
             Assert.NotNull(failure);
-            Assert.True(File.Exists(locked));
+            Assert.True(Path.Exists(locked));
         }
         finally
         {
-            Chattr("-i", locked);
+            if (Environment.IsPrivilegedProcess) Chattr("-i", locked);
+            else File.SetUnixFileMode(locked, mode);
         }
         Assert.Null(await launcher.Files.ResetLocalDataAsync(Protected));
         Assert.Equal(["Captures", "Player.log", "local.db", "logs"],
