@@ -322,8 +322,8 @@ namespace TelvoZa
         /// Compares the server's manifest against the last cleanly-applied one
         /// (patcher_manifest.txt under the game folder). Entries that exist locally
         /// but differ in hash are treated as updated. Any error in reading the
-        /// manifest or enumerating versions falls back to "update available" so we
-        /// never make the launcher worse than before.
+        /// manifest or enumerating versions, other than the caller's cancellation, falls
+        /// back to "update available" so we never make the launcher worse than before.
         /// </summary>
         private async Task<CheckForUpdatesResult> CheckInstalledFilesAsync(CancellationToken cancellationToken)
         {
@@ -381,15 +381,20 @@ namespace TelvoZa
 
                 var localManifestPath = Path.Combine(_fileManager.installPath, "Client", "client_manifest.txt");
                 var localManifest = UpdateManifest.Read(localManifestPath);
-                // With no local client manifest, only the invalid-file count decides; with one,
-                // hashes are compared entry by entry as for the patcher.
+                // With no local client manifest, the files on disk are validated as for the patcher;
+                // with one, hashes are compared entry by entry as for the patcher.
                 bool update = localManifest is null
-                    ? (await _fileManager.ValidateFilesAgainstManifestAsync(
-                        remoteManifest, Path.Combine(_fileManager.installPath, "Client"), cancellationToken)).Item2.Count > 0
+                    ? await _fileManager.ValidateFilesAgainstManifestAsync(
+                        remoteManifest, Path.Combine(_fileManager.installPath, "Client"), cancellationToken) is var clientValidation
+                        && (!clientValidation.Item1 || clientValidation.Item2.Count > 0)
                     : remoteManifest.Any(entry =>
                         !localManifest.TryGetValue(entry.Key, out var installedHash) ||
                         !string.Equals(installedHash, entry.Value, StringComparison.OrdinalIgnoreCase));
                 return new CheckForUpdatesResult { GameClientUpdateRequired = update };
+            }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                throw;
             }
             catch (Exception ex)
             {
