@@ -381,7 +381,7 @@ namespace TelvoZa
 
                 var localManifestPath = Path.Combine(_fileManager.installPath, "Client", "client_manifest.txt");
                 var localManifest = UpdateManifest.Read(localManifestPath);
-                // With no local client manifest, the files on disk are validated as for the patcher;
+                // With no local client manifest, the files on disk are validated against the list;
                 // with one, hashes are compared entry by entry as for the patcher.
                 bool update = localManifest is null
                     ? await _fileManager.ValidateFilesAgainstManifestAsync(
