@@ -59,11 +59,11 @@ namespace TelvoZa
             {
                 // The current directory is read before SetWorkingDirectory runs, so this holds the
                 // directory the process was started from rather than the install folder.
-                var installationRoot = Directory.GetCurrentDirectory();
+                var originalDirectory = Directory.GetCurrentDirectory();
                 string installPath = InstallationContext.SetWorkingDirectory(AppContext.BaseDirectory);
                 _logger.LogInformation(
                     "Launcher installation root: {InstallPath}; original working directory: {OriginalDirectory}",
-                    installPath, installationRoot);
+                    installPath, originalDirectory);
 
                 // Installation probe: writes the startup paths to the given file and exits.
                 if (e.Args.Length == 2 && e.Args[0] == "--verify-installation-root")
@@ -78,7 +78,7 @@ namespace TelvoZa
                             LauncherRoot = installPath,
                             CurrentDirectory = Directory.GetCurrentDirectory(),
                             ClientRoot = Path.Combine(installPath, "Client"),
-                            OriginalDirectory = installationRoot
+                            OriginalDirectory = originalDirectory
                         }));
                     Shutdown();
                     return;
