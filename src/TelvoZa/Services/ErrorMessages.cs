@@ -54,8 +54,7 @@ public static class ErrorMessages
 
     public static string Login(Exception exception)
     {
-        var classified = exception;
-        if (classified is LoginException login) return Login(login.Failure);
+        if (exception is LoginException login) return Login(login.Failure);
         if (exception is HttpRequestException http)
         {
             if (http.StatusCode.HasValue)
