@@ -178,14 +178,13 @@ namespace TelvoZa
                     // Files are validated a second time against the same manifest so a truncated
                     // or corrupted download fails here instead of being recorded as installed.
                     var postVerify = await _fileManager.ValidateFilesAgainstManifestAsync(manifest, destinationRootDirectory, cancellationToken);
-                    List<string> stillInvalid = postVerify.Item2;
-                    if (!postVerify.Item1 || stillInvalid.Count > 0)
+                    if (!postVerify.Success || postVerify.Invalid.Count > 0)
                     {
                         throw new PatchException(
                             PatchFailureCategory.ChecksumMismatch,
                             "A downloaded file is damaged or incomplete.",
                             "Click Retry to download it again.",
-                            affectedFile: stillInvalid.FirstOrDefault());
+                            affectedFile: postVerify.Invalid.FirstOrDefault());
                     }
                 }
 
@@ -349,17 +348,16 @@ namespace TelvoZa
                         remotePatcherManifest, _fileManager.installPath, cancellationToken);
                     // A patcher update short-circuits the client check, so the launcher is brought
                     // current before the client is looked at.
-                    if (!validate.Item1 || validate.Item2.Count > 0)
+                    if (!validate.Success || validate.Invalid.Count > 0)
                         return new CheckForUpdatesResult { PatcherUpdateRequired = true };
                 }
                 else
                 {
-                    var installedManifest = localPatcherManifest;
                     // An entry counts as changed if it is missing locally or its hash differs,
                     // ignoring case; files present locally but absent remotely do not trigger an
                     // update.
                     bool patcherUpdateAvailable = remotePatcherManifest.Any(entry =>
-                        !installedManifest.TryGetValue(entry.Key, out var installedHash) ||
+                        !localPatcherManifest.TryGetValue(entry.Key, out var installedHash) ||
                         !string.Equals(installedHash, entry.Value, StringComparison.OrdinalIgnoreCase));
                     if (patcherUpdateAvailable)
                         return new CheckForUpdatesResult { PatcherUpdateRequired = true };
@@ -386,7 +384,7 @@ namespace TelvoZa
                 bool update = localManifest is null
                     ? await _fileManager.ValidateFilesAgainstManifestAsync(
                         remoteManifest, Path.Combine(_fileManager.installPath, "Client"), cancellationToken) is var clientValidation
-                        && (!clientValidation.Item1 || clientValidation.Item2.Count > 0)
+                        && (!clientValidation.Success || clientValidation.Invalid.Count > 0)
                     : remoteManifest.Any(entry =>
                         !localManifest.TryGetValue(entry.Key, out var installedHash) ||
                         !string.Equals(installedHash, entry.Value, StringComparison.OrdinalIgnoreCase));
@@ -398,7 +396,7 @@ namespace TelvoZa
             }
             catch (Exception ex)
             {
-                _logger?.LogWarning(ex, "CheckForUpdatesAsync failed; assuming updates are available.");
+                _logger.LogWarning(ex, "CheckForUpdatesAsync failed; assuming updates are available.");
                 return new CheckForUpdatesResult { PatcherUpdateRequired = true, GameClientUpdateRequired = true };
             }
         }
