@@ -192,7 +192,7 @@ namespace TelvoZa
                 // cancelled check/download must not make a partial patcher look current.
                 if (updateType == UpdateType.Patcher)
                 {
-                    UpdateManifest.Write(Path.Combine(destinationRootDirectory, "patcher_manifest.txt"), manifest);
+                    UpdateManifest.Write(Path.Combine(destinationRootDirectory, UpdateManifest.PatcherFileName), manifest);
                 }
                 else
                 {
@@ -338,7 +338,7 @@ namespace TelvoZa
                     UpdateType.Patcher, RemotePatcherVersion, cancellationToken);
                 UpdateManifest.RequirePatcherFiles(remotePatcherManifest);
 
-                var localPatcherManifestPath = Path.Combine(_fileManager.installPath, "patcher_manifest.txt");
+                var localPatcherManifestPath = Path.Combine(_fileManager.installPath, UpdateManifest.PatcherFileName);
                 var localPatcherManifest = UpdateManifest.Read(localPatcherManifestPath);
                 // Without a recorded manifest there is no hash history, so the files on disk are
                 // validated directly against the remote list.
