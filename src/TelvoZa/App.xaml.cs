@@ -160,14 +160,14 @@ namespace TelvoZa
                         if (rememberMe)
                         {
                             // The user asked to be remembered but the saved token is missing.
-                            loginNotice = "Your saved login couldn't be restored. Please log in again.";
+                            loginNotice = ErrorMessages.SavedLoginUnavailable;
                         }
                     }
                 }
                 catch (Exception ex)
                 {
                     _logger.LogWarning(ex, "Could not restore the saved login. Manual login is available.");
-                    loginNotice = "Your saved login couldn't be restored. Please log in again.";
+                    loginNotice = ErrorMessages.SavedLoginUnavailable;
                 }
                 finally
                 {

@@ -154,7 +154,7 @@ namespace TelvoZa
 		{
 			LoginPanel.StatusMessage.Text = message;
 			LoginPanel.StatusMessage.ToolTip =
-				"If this keeps happening, contact support. Use Settings > Open Logs to find the log files to include.";
+				ErrorMessages.SupportAdvice;
 			LoginPanel.StatusMessageBorder.Visibility = Visibility.Visible;
 		}
 

@@ -85,7 +85,7 @@ namespace TelvoZa.Views.Controls
                 StatusMessage.Text = message;
                 // The tooltip is cleared again on the next attempt or on success so it only goes
                 // with a failure message.
-                StatusMessage.ToolTip = "If this keeps happening, contact support. Use Settings > Open Logs to find the log files to include.";
+                StatusMessage.ToolTip = ErrorMessages.SupportAdvice;
                 StatusMessageBorder.Visibility = Visibility.Visible;
                 LoginButton.IsEnabled = true;
                 UpdateStatus?.Invoke(message, ex);

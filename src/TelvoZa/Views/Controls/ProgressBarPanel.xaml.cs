@@ -1,4 +1,5 @@
 using TelvoZa.Configuration;
+using TelvoZa.Services;
 using TelvoZa.Services.Exceptions;
 using Microsoft.Extensions.Logging;
 using System;
@@ -145,7 +146,7 @@ public partial class ProgressBarPanel : UserControl
         FileName = $"{ex.UserMessage} {ex.SuggestedAction}".Trim();
         // The tooltip copies FileName at this moment, after the guidance text has been assigned,
         // so the order of these two lines matters.
-        FileNameBorder.ToolTip = $"{FileName}\n\nIf this keeps happening, contact support. Use Settings > Open Logs to find the log files to include.";
+        FileNameBorder.ToolTip = $"{FileName}\n\n{ErrorMessages.SupportAdvice}";
         // Set last so the error colours apply to text that is already the guidance message.
         IsError = true;
     }
