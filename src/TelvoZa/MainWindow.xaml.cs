@@ -146,8 +146,6 @@ namespace TelvoZa
 					UpdateGameClient_Click(PlayButton, new RoutedEventArgs());
 				}
 			}
-			// The result of the IsGM getter is thrown away; only the call itself takes place.
-			_ = _authService.IsGM;
 		}
 
 		public void ShowLoginNotice(string message)
